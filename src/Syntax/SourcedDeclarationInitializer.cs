@@ -1,0 +1,3 @@
+namespace TsqlDbg.Core.Syntax;
+
+public sealed record SourcedDeclarationInitializer(string Sql, DeclarationInitializerKind Kind);
