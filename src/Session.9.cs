@@ -26,7 +26,6 @@ public sealed partial class Session
         return new(SetVariableOutcome.Applied, values[slot.Ordinal], text == value ? null : $"({slot.TypeText} stores it as {text})", null);
     }
 
-    // The number of value columns is read from the control row's width.
     private static (IReadOnlyList<ResultSet>, (int, int, int, int?, string, string)?, (int, int)?, IReadOnlyList<object>, int?) ParseReplBatchResult(BatchResult result)
     {
         var width = result.ResultSets.LastOrDefault(s => s.Columns is ["__dbg_ok", ..])?.Columns.Count ?? ControlRowParser.FixedColumns;

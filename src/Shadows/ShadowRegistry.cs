@@ -2,8 +2,7 @@ namespace TsqlDbg.Core.Shadows;
 
 public sealed record TableShadow(int Frame, string Name, string ShadowName, string? TypeName, string Ddl);
 
-// Table variables kept as temp tables, since a table variable can't outlive a batch; and the session state
-// a native run carries between statements (@@ROWCOUNT, @@ERROR, SCOPE_IDENTITY()).
+// Table variables kept as temp tables (one can't outlive a batch), and the state a native run carries between statements.
 public sealed class ShadowRegistry
 {
     private readonly List<TableShadow> _shadows = [];

@@ -7,7 +7,7 @@ using static TsqlDbg.Core.Interpreter.StepDisposition;
 
 namespace TsqlDbg.Core.Tests;
 
-// Each job as the example runs it: a Session over the stand-in, on the scripts of ../shared/scripts.
+// Each job as the example runs it, on the stand-in and the scripts of ../shared/scripts.
 public class SessionJobTests
 {
     private static string Script(string name)
@@ -35,7 +35,8 @@ public class SessionJobTests
         var (prints, stops) = (new List<string>(), new List<StepDisposition>());
         while (!session.IsCompleted && !session.IsBroken)
         {
-            prints.AddRange((await session.StepAsync(kind, default)).Messages.Where(m => char.IsLower(m[0]) || m.StartsWith("Msg")));
+            var (sets, messages) = await session.StepAsync(kind, default);
+            prints.AddRange(messages.Where(m => char.IsLower(m[0]) || m.StartsWith("Msg")).Concat(sets.SelectMany(s => s.Rows).Select(r => string.Join(",", r))));
             stops.Add(session.LastStep!.Disposition);
         }
         return (prints, stops);
@@ -48,7 +49,7 @@ public class SessionJobTests
     {
         var session = await Launch("steps.sql");
         var (prints, stops) = await RunToEnd(session);
-        Assert.Equal(["total 4", "pong", "log rows 1"], prints);
+        Assert.Equal(["1,alpha", "3,alpha", "total 4", "pong", "log rows 1"], prints);
         Assert.Equal((Completed, "1"), (stops[^1], Var(session, "@c")));
     }
 
@@ -63,7 +64,7 @@ public class SessionJobTests
         session.BreakOnAllErrors = true;
         Assert.Equal([Performed, FaultPending, Caught], (await RunToEnd(session)).Stops.Take(3));
         (prints, stops) = await RunToEnd(await Launch("doomed.sql"));
-        Assert.Equal(["state -1", "trancount 0"], prints);
+        Assert.Equal(["state -1", "0", "trancount 0"], prints);
         Assert.Single(stops, EngineAttention);
     }
 
@@ -85,7 +86,7 @@ public class SessionJobTests
         await session.StepAsync(StepKind.Into, default);
         Assert.Equal(("dbo.AddTax", "100.00", "0.20"), (session.Frames[^1].Module.ToString(), Var(session, "@amount"), Var(session, "@rate")));
         var (prints, stops) = await RunToEnd(session, StepKind.Into);
-        Assert.Equal(["rc 2 total 120.00"], prints);
+        Assert.Equal(["rc 2 total 120.00", "2,two"], prints);
         Assert.Equal(2, stops.Count(s => s == ReturnStop));
     }
 
