@@ -37,25 +37,30 @@ public sealed class Cursor
 
     public InterpreterAction Peek() => IsCompleted ? throw new InvalidOperationException("Cursor is completed; nothing to step.") : _nodes[_position].Action!;
 
-    public void Advance(AdvanceSignal signal) => MoveTo(_nodes[_position] is var node && node.Action switch
+    public void Advance(AdvanceSignal signal)
     {
-        EvaluatePredicate => signal is AdvanceSignal.PredicateEvaluated { Value: false },
-        Jump or ReturnFromFrame => true,
-        _ => false,
-    } ? node.Target : _position + 1);
+        var node = _nodes[_position];
+        var taken = node.Action is Jump or ReturnFromFrame || node.Action is EvaluatePredicate && signal is AdvanceSignal.PredicateEvaluated { Value: false };
+        MoveTo(taken ? node.Target : _position + 1);
+    }
 
-    public void JumpTo(StatementUnit unit) => MoveTo(_nodes.FindIndex(n => n.Action?.Unit == unit));
+    public void JumpTo(StatementUnit unit) => MoveTo(IndexOf(unit));
 
     public void ResumeAfter(TSqlStatement child) => MoveTo(_spans[child].End);
 
     public void CompleteSubtree() => ResumeAfter(Current!.Fragment);
 
-    public TryRegion? FindCatch(StatementUnit unit) =>
-        _nodes.FindIndex(n => n.Action?.Unit == unit) is var at ? _regions.Where(r => r.TryStart <= at && at < r.TryEnd).MaxBy(r => r.TryStart) : null;
+    public TryRegion? FindCatch(StatementUnit unit)
+    {
+        var at = IndexOf(unit);
+        return _regions.Where(r => r.TryStart <= at && at < r.TryEnd).MaxBy(r => r.TryStart);
+    }
 
     public void EnterCatch(TryRegion region) => MoveTo(region.CatchStart);
 
     public bool InCatch(TryRegion region) => region.CatchStart <= _position && _position < region.CatchEnd;
+
+    private int IndexOf(StatementUnit unit) => _nodes.FindIndex(n => n.Action?.Unit == unit);
 
     private void MoveTo(int position)
     {

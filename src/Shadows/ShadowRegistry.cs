@@ -14,7 +14,8 @@ public sealed class ShadowRegistry
     // A TABLE (…) declaration gives its columns; a user table type gives its type.
     public void Register(string nonce, int frame, string name, string? columnsSql, string typeName)
     {
-        var (bare, shadowName) = (name.TrimStart('@'), $"#__dbg{nonce}_f{frame}_{name.TrimStart('@')}");
+        var bare = name.TrimStart('@');
+        var shadowName = $"#__dbg{nonce}_f{frame}_{bare}";
         _shadows.Add(columnsSql != null ? new(frame, name, shadowName, null, $"CREATE TABLE {shadowName} ({columnsSql});")
             : new(frame, name, shadowName, typeName, $"DECLARE @__dbg{nonce}_tv_{bare} {typeName}; SELECT * INTO {shadowName} FROM @__dbg{nonce}_tv_{bare};"));
     }
