@@ -107,7 +107,7 @@ namespace TsqlDbg.Core.Sessions
                 // The re-opened transaction is the only one, so the tracked count is reset to
                 // exactly 1 to match the server.
                 _lastObservedTrancount = 1;
-                messages.Add("Safety transaction re-opened before this console write (§10.4 deferred resurrection) — the write must remain rollback-able; @@TRANCOUNT reads 1 from here where a native post-rollback run would read 0 (caveat C24 applies from here).");
+                messages.Add("Safety transaction re-opened before this console write — the write must remain rollback-able; @@TRANCOUNT reads 1 from here where a native post-rollback run would read 0.");
             }
             BatchComposition composition = new BatchComposition
             {

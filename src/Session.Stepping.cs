@@ -27,7 +27,7 @@ public async Task<(IReadOnlyList<ResultSet> Sets, IReadOnlyList<string> Messages
         // Once the frame is broken, no step kind may run again; only inspection and teardown are
         // left.
         if (_broken) throw new InvalidOperationException(
-            "The frame has faulted terminally (§10.3 unhandled) — only inspection and teardown remain.");
+            "The frame has faulted terminally (unhandled) — only inspection and teardown remain.");
         if (IsCompleted) throw new InvalidOperationException("Cursor is completed; nothing to step.");
 
         // At a batch boundary (or with a pending advance) the step only moves on to the

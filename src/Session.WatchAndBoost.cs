@@ -26,7 +26,7 @@ public sealed partial class Session
         // NEXT VALUE FOR advances a sequence, so it is refused to keep watch evaluation from
         // changing data.
         if (ReplWhitelist.ContainsNextValueFor(expression))
-            return "NEXT VALUE FOR is refused in a watch (read-only by construction, §12.4).";
+            return "NEXT VALUE FOR is refused in a watch (read-only by construction).";
 
         // While the transaction is doomed, the eval batch must reproduce that state: it is seeded
         // with the frame snapshot, re-dooms at the saved trancount and replays healing DDL first.
@@ -75,7 +75,7 @@ public sealed partial class Session
         return row[0]?.ToString() ?? "NULL";
     }
 
-    // ===== the boosted-region response paths (§11.4/§14.2/§10.5) =====
+    // ===== the boosted-region response paths =====
 
     private async Task<StepOutcome> HandleBoostedBatchDeathAsync(StatementExecutionException ex,
         ComposedBatch batch, BoostPlan plan, int seq, List<string> messages)
@@ -89,7 +89,7 @@ public sealed partial class Session
             throw new SessionFaultException(
                 $"Connection-fatal error (severity {ex.SeverityClass}" +
                 $"{(ex.ConnectionBroken ? ", broken connection" : "")}) " +
-                $"at line {controlNode.Span.StartLine}: {ex.Message} — session terminated (§10.1/§8.3).");
+                $"at line {controlNode.Span.StartLine}: {ex.Message} — session terminated.");
         }
 
         var frame = CurrentFrame;
@@ -111,14 +111,14 @@ public sealed partial class Session
         {
             // Budget-exceeded class (timeout / cancel): the offender is the statement after the last completed one.
             messages.Add(li >= 0
-                ? $"Paused inside a boosted region (§14): position re-established after the statement at line " +
-                    $"{plan.Markers[li].Child.StartLine}; a retry re-runs only the rolled-back statement (§10.5)."
-                : "Paused inside a boosted region (§14) before any statement completed; the cursor stays on the node (§10.5).");
+                ? $"Paused inside a boosted region: position re-established after the statement at line " +
+                    $"{plan.Markers[li].Child.StartLine}; a retry re-runs only the rolled-back statement."
+                : "Paused inside a boosted region before any statement completed; the cursor stays on the node.");
             return new StepOutcome(StepDisposition.EngineAttention,
                 new ErrorContextValues(ex.Number, 0, 1, controlNode.Span.StartLine, null, ex.Message));
         }
 
-        // Narrow blame via the boosted batch's line map (§14.4) when attributable; otherwise the
+        // Narrow blame via the boosted batch's line map when attributable; otherwise the
         // batch node keeps the blame.
         var line = controlNode;
         // Blame is narrowed only for errors raised in the batch text itself: a procedure error's
@@ -130,7 +130,7 @@ public sealed partial class Session
             line = mapped;
         if (li >= 0)
             messages.Add(
-                $"The boosted region died mid-flight (§14/§10.1): variable state reflects the last completed " +
+                $"The boosted region died mid-flight: variable state reflects the last completed " +
                 $"statement (line {plan.Markers[li].Child.StartLine}).");
         // A typed exception carries no secondary error/line context: construct the values explicitly and route.
         ErrorContextValues ctx = new(ex.Number, ex.SeverityClass, 1,

@@ -56,7 +56,7 @@ public sealed partial class Session
                 bool isCursor = parameter.DataType is SqlDataTypeReference sqlType
                     && sqlType.SqlDataTypeOption == SqlDataTypeOption.Cursor;
                 _launchWarnings.Add(isCursor
-                    ? name + " is a cursor OUTPUT parameter of " + _options.Procedure + ": it starts unallocated (the native caller's freshly DECLAREd cursor variable). A cursor has no literal form, so launch 'args' cannot carry one (A63/A70)."
+                    ? name + " is a cursor OUTPUT parameter of " + _options.Procedure + ": it starts unallocated (the native caller's freshly DECLAREd cursor variable). A cursor has no literal form, so launch 'args' cannot carry one."
                     : name + " is an OUTPUT parameter of " + _options.Procedure + " with no default and no launch arg: starting NULL (the native caller's DECLARE-then-EXEC … OUTPUT pattern). Supply it in 'args' to start from a different value.");
             }
             else if (!supplied)
