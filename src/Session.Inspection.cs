@@ -26,12 +26,12 @@ public sealed partial class Session
         return new(SetVariableOutcome.Applied, values[slot.Ordinal], text == value ? null : $"({slot.TypeText} stores it as {text})", null);
     }
 
-    private static (IReadOnlyList<ResultSet>, (int, int, int, int?, string, string)?, (int, int)?, IReadOnlyList<object>, int?) ParseReplBatchResult(BatchResult result)
+    private static (IReadOnlyList<ResultSet>, (int, int, int, int?, string, string)?, (int, int)?, IReadOnlyList<object?>?, int?) ParseReplBatchResult(BatchResult result)
     {
         var width = result.ResultSets.LastOrDefault(s => s.Columns is ["__dbg_ok", ..])?.Columns.Count ?? ControlRowParser.FixedColumns;
         var (row, sets, values) = ControlRowParser.Parse(result, width - ControlRowParser.FixedColumns);
         return (sets, row.Ok ? null : (row.ErrNumber, row.ErrSeverity, row.ErrState ?? 1, row.ErrLine, row.ErrProcedure!, row.ErrMessage ?? ""),
-            row.Ok ? null : (row.ErrNumber, row.ErrSeverity), (IReadOnlyList<object>)values!, row.Ok ? row.Rc : null);
+            row.Ok ? null : (row.ErrNumber, row.ErrSeverity), values, row.Ok ? row.Rc : null);
     }
 
     private static string FormatRowsAffected(int rows) => rows == 1 ? "(1 row affected)" : $"({rows} rows affected)";

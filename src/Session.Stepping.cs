@@ -232,7 +232,7 @@ public async Task<(IReadOnlyList<ResultSet> Sets, IReadOnlyList<string> Messages
                     }
                 }
                 // DML on a table arms the trigger note once.
-                var dmlTarget = Interpreter.DmlTargetClassifier.TryGetTargetTableName(execute.Unit.Fragment);
+                var dmlTarget = DmlTargetClassifier.TryGetTargetTableName(execute.Unit.Fragment);
                 if (dmlTarget != null) await NoteDmlTriggersOnceAsync(dmlTarget, cancellationToken).ConfigureAwait(false);
                 RecordRegistryEffects(execute.Unit, frame);
                 LastStep = await AdvanceAndSettleAsync(

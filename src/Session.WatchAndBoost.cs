@@ -63,7 +63,7 @@ public sealed partial class Session
         var (cr, sets, _) = ControlRowParser.Parse(result, frame.Variables.Count);
         if (!cr.Ok) return $"faulted: {cr.ErrMessage} (error {cr.ErrNumber}).";
 
-        IReadOnlyList<object>? row = null;
+        IReadOnlyList<object?>? row = null;
         if (sets != null && sets.Count >= 1 && sets[0]?.Rows is { Count: >= 1 } rows)
             row = rows[0];
         // A successful control row without a first row in the result set means the composed batch
@@ -145,23 +145,15 @@ public sealed partial class Session
     {
         var controlNode = plan.ControlNode;
         var frame = CurrentFrame;
-        BatchResult result = null!;
-        object? thrown = null;
-        // The exception is captured and handled outside the catch blocks, because the death
-        // handler is awaited.
-        int thrownKind = 0; // 1 = StatementExecutionException, 2 = OperationCanceledException
+        BatchResult result;
         try { result = await ExecuteAndTraceAsync(batch, cancellationToken).ConfigureAwait(false); }
-        catch (StatementExecutionException sx) { thrown = sx; thrownKind = 1; }
-        catch (OperationCanceledException oc) { thrown = oc; thrownKind = 2; }
-        if (thrownKind == 1)
+        catch (StatementExecutionException sx)
         {
-            var sx = (StatementExecutionException)thrown!;
             return await HandleBoostedBatchDeathAsync(sx, batch, plan, seq, messages).ConfigureAwait(false);
         }
-        if (thrownKind == 2)
+        catch (OperationCanceledException oc)
         {
             // a cancelled batch takes the boosted death handling as a user termination
-            var oc = (OperationCanceledException)thrown!;
             return await HandleBoostedBatchDeathAsync(
                 new StatementExecutionException(
                     "Operation cancelled by user.", 11, 0, oc),
