@@ -2,9 +2,9 @@ namespace TsqlDbg.Core.Sessions;
 
 public sealed partial class Session
 {
-    // A batch error on batch line L is on source line StartLine + L - B.
+    // A batch error on batch line L is on source line StartLine + L - StatementLine.
     private ErrorContextValues BuildErrorContextValues(ControlRow row, ComposedBatch batch, StatementUnit unit, ModuleIdentity module) =>
-        new(row.ErrNumber, row.ErrSeverity, row.ErrState ?? 1, row.ErrProcedure != null ? row.ErrLine : unit.Span.StartLine + row.ErrLine - batch.B,
+        new(row.ErrNumber, row.ErrSeverity, row.ErrState ?? 1, row.ErrProcedure != null ? row.ErrLine : unit.Span.StartLine + row.ErrLine - batch.StatementLine,
             SynthesizeProcedure(row.ErrProcedure, module), row.ErrMessage ?? "");
 
     private static string? SynthesizeProcedure(string? serverProcedure, ModuleIdentity module) =>

@@ -123,10 +123,10 @@ public sealed partial class Session
         var line = controlNode;
         // Blame is narrowed only for errors raised in the batch text itself: a procedure error's
         // line number belongs to the module, not to the region. The batch line is shifted to a
-        // source line by the region's start line minus the batch offset B; for example, start line
-        // 40, error line 12 and B 3 give line 49 to look up.
+        // source line by the region's start line minus the statement's batch line; for example,
+        // start line 40, error line 12 and statement line 3 give line 49 to look up.
         if (ex.Procedure == null && ex.LineNumber > 0 &&
-            plan.LineMap.TryGetValue(controlNode.Span.StartLine + ex.LineNumber - batch.B, out var mapped))
+            plan.LineMap.TryGetValue(controlNode.Span.StartLine + ex.LineNumber - batch.StatementLine, out var mapped))
             line = mapped;
         if (li >= 0)
             messages.Add(

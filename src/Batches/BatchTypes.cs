@@ -15,8 +15,8 @@ public sealed record BatchComposition
     public int? RowCount { get; set; }
 }
 
-// A batch ready to send; B is the 1-based batch line that holds the statement.
-public sealed record ComposedBatch(string Text, int B, IReadOnlyList<BatchParameter> Parameters, bool IsWrite = false);
+// A batch ready to send; StatementLine is the 1-based batch line that holds the statement.
+public sealed record ComposedBatch(string Text, int StatementLine, IReadOnlyList<BatchParameter> Parameters, bool IsWrite = false);
 
 public sealed record ControlRow(bool Ok, int? Rc, decimal? ScopeIdentity, int ErrNumber, int ErrSeverity, int? ErrState, int? ErrLine, string? ErrProcedure,
     string? ErrMessage, int? Trancount, int? Xact, IReadOnlyDictionary<int, DisplayValue> Values, IReadOnlyList<object?>? Snapshot)

@@ -48,7 +48,7 @@ public static class ComposedBatchBuilder
             parameters.Add(new(p + "_rowlimit", rowLimit));
         }
         if (!c.OracleFree) lines.Add("BEGIN TRY");
-        var b = lines.Count + 1;
+        var statementLine = lines.Count + 1;
         lines.Add(c.CaptureTargetSql == null ? statement : c.CaptureTargetSql + " " + statement);
         lines.Add($"SELECT {p}_rc = @@ROWCOUNT, {p}_si = SCOPE_IDENTITY();");
         if (c.ResetRowCountAfterStatement) lines.Add("SET ROWCOUNT 0;");
@@ -56,7 +56,7 @@ public static class ComposedBatchBuilder
         lines.Add($"SELECT 1 AS __dbg_ok, {p}_rc, {p}_si, 0, 0, NULL, NULL, NULL, NULL, @@TRANCOUNT, XACT_STATE(){values};");
         if (!c.OracleFree)
             lines.Add($"END TRY BEGIN CATCH SELECT 0 AS __dbg_ok, NULL, NULL, ERROR_NUMBER(), ERROR_SEVERITY(), ERROR_STATE(), ERROR_LINE(), ERROR_PROCEDURE(), ERROR_MESSAGE(), @@TRANCOUNT, XACT_STATE(){values}; END CATCH");
-        return new ComposedBatch(string.Join("\n", lines), b, parameters, isWrite);
+        return new ComposedBatch(string.Join("\n", lines), statementLine, parameters, isWrite);
     }
 
     private static string OnOff(bool on) => on ? "ON" : "OFF";
