@@ -59,11 +59,11 @@ public sealed partial class Session
         return new(outcome!, row, userSets, messages);
     }
 
-    private async Task<StepOutcome> FaultAsync(ErrorContextValues values, StatementUnit unit, int stopThreadId, List<string> messages)
+    private async Task<StepOutcome> FaultAsync(ErrorContextValues values, StatementUnit unit, int xactState, List<string> messages)
     {
         _shadows.ObserveError(values.Number);
-        return BreakOnAllErrors ? PendFault(values, unit, stopThreadId)
-            : await PerformRouteAsync(values, unit, stopThreadId, unit.SubKind == SuSubKind.Throw, messages).ConfigureAwait(false);
+        return BreakOnAllErrors ? PendFault(values, unit, xactState)
+            : await PerformRouteAsync(values, unit, xactState, unit.SubKind == SuSubKind.Throw, messages).ConfigureAwait(false);
     }
 
     // A doomed transaction rolls back at the end of the batch; while a TRY of the script is armed, its CATCH still runs in it.

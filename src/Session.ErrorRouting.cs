@@ -16,9 +16,9 @@ public sealed partial class Session
 
     private bool AnyArmedTryExists() => _frames.Any(f => f.Cursor.InArmedTry);
 
-    private StepOutcome PendFault(ErrorContextValues values, StatementUnit unit, int stopThreadId)
+    private StepOutcome PendFault(ErrorContextValues values, StatementUnit unit, int xactState)
     {
-        _pendingFault = (values, unit, stopThreadId);
+        _pendingFault = (values, unit, xactState);
         return new StepOutcome(StepDisposition.FaultPending, values);
     }
 
@@ -30,9 +30,9 @@ public sealed partial class Session
     }
 
     // With no TRY around the unit or a caller's call site, the error prints as natively and aborts the batch or goes on.
-    private async Task<StepOutcome> PerformRouteAsync(ErrorContextValues values, StatementUnit unit, int stopThreadId, bool rethrow, List<string> messages, bool boosted = false)
+    private async Task<StepOutcome> PerformRouteAsync(ErrorContextValues values, StatementUnit unit, int xactState, bool rethrow, List<string> messages, bool boosted = false)
     {
-        _trace.Event("route", $"error {values.Number} line {values.Line} thread {stopThreadId}");
+        _trace.Event("route", $"error {values.Number} line {values.Line} xact {xactState}");
         var handler = ErrorRouter.FindHandler(_frames, unit);
         if (handler is var (ordinal, region))
         {

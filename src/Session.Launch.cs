@@ -18,7 +18,7 @@ public sealed partial class Session(SessionOptions options, IStatementExecutor e
     private RewriteContext _rewriteContext = null!;
     private UserTypeRegistry _userTypes = null!;
     private IList<TSqlBatch>? _batches;
-    private (ErrorContextValues values, StatementUnit unit, int stopThreadId)? _pendingFault;
+    private (ErrorContextValues values, StatementUnit unit, int xactState)? _pendingFault;
     private StatementUnit? _doomedStopUnit;
     private int _batchIndex, _doomTrancount, _lastObservedTrancount;
     private bool _initialized, _doomed, _broken, _detached, _pendingReturnStop, _pendingBatchAdvance;

@@ -62,7 +62,7 @@ public async Task<(IReadOnlyList<ResultSet> Sets, IReadOnlyList<string> Messages
             // A parked THROW unit routes as a rethrow; any other faulting unit routes as a fresh
             // error.
             LastStep = await PerformRouteAsync(
-                fault.values, fault.unit, fault.stopThreadId,
+                fault.values, fault.unit, fault.xactState,
                 rethrow: fault.unit.SubKind == SuSubKind.Throw,
                 routeMessages).ConfigureAwait(false);
             return (Array.Empty<ResultSet>(), routeMessages);
@@ -355,7 +355,7 @@ public async Task<(IReadOnlyList<ResultSet> Sets, IReadOnlyList<string> Messages
                 var rethrowMessages = new List<string>();
                 // The innermost context is the last one in the list.
                 var activeContext = _errorContexts[^1];
-                // The stop thread id is -1 while the session is doomed and 1 otherwise.
+                // The transaction state is -1 while the session is doomed and 1 otherwise.
                 LastStep = await PerformRouteAsync(
                     activeContext.Values, rethrow.Unit, _doomed ? -1 : 1, rethrow: true,
                     rethrowMessages).ConfigureAwait(false);
