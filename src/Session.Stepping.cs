@@ -195,23 +195,23 @@ public async Task<(IReadOnlyList<ResultSet> Sets, IReadOnlyList<string> Messages
                 }
 
                 // SET XACT_ABORT updates the frame's flag.
-                if (execute.Unit.Fragment is PredicateSetStatement xact)
+                if (execute.Unit.Fragment is PredicateSetStatement set)
                 {
-                    var xactOptions = xact.Options;
-                    bool xactOn = xact.IsOn;
-                    if ((xactOptions & SetOptions.XactAbort) != 0)
-                        frame.XactAbortOn = xactOn;
+                    var options = set.Options;
+                    bool isOn = set.IsOn;
+                    if ((options & SetOptions.XactAbort) != 0)
+                        frame.XactAbortOn = isOn;
                     // ANSI_NULLS / QUOTED_IDENTIFIER in the script's own connection (not in an
                     // inlined object body) update the frame's SET environment for subsequent steps.
                     if (_options.Mode == LaunchMode.Script && frame.CallSite == null
-                        && (xactOptions & (SetOptions.AnsiNulls | SetOptions.QuotedIdentifier)) != 0)
+                        && (options & (SetOptions.AnsiNulls | SetOptions.QuotedIdentifier)) != 0)
                         frame.SetEnv = new SetOptionEnvironment(
-                            (xactOptions & SetOptions.QuotedIdentifier) != 0 ? xactOn
+                            (options & SetOptions.QuotedIdentifier) != 0 ? isOn
                                 : frame.SetEnv.QuotedIdentifier,
-                            (xactOptions & SetOptions.AnsiNulls) != 0 ? xactOn
+                            (options & SetOptions.AnsiNulls) != 0 ? isOn
                                 : frame.SetEnv.AnsiNulls);
                     // SET NOCOUNT in either direction arms the one-time note.
-                    if ((xactOptions & SetOptions.NoCount) != 0) NoteNoCountOnce();
+                    if ((options & SetOptions.NoCount) != 0) NoteNoCountOnce();
                 }
                 // Executed SET options are recorded and arm the one-time untracked-options note.
                 if (execute.Unit.SubKind == SuSubKind.SetOption)

@@ -95,24 +95,24 @@ public sealed partial class Session
         var frame = CurrentFrame;
         // A negative position means no statement of the region completed; the cursor is then left
         // on the control node.
-        var li = await RecoverBoostPositionAsync(plan, seq).ConfigureAwait(false);
-        if (li >= 0)
+        var position = await RecoverBoostPositionAsync(plan, seq).ConfigureAwait(false);
+        if (position >= 0)
         {
             // resume after the last completed statement of the region
-            frame.Cursor.ResumeAfter(plan.Markers[li].Child);
+            frame.Cursor.ResumeAfter(plan.Markers[position].Child);
             ReconcileErrorContexts();
         }
         _trace.Event("boost.recovery",
-            $"seq={seq} pos={li} resumed=L{frame.Cursor.Current?.Span.StartLine.ToString() ?? "frame-end"} err={ex.Number}");
+            $"seq={seq} pos={position} resumed=L{frame.Cursor.Current?.Span.StartLine.ToString() ?? "frame-end"} err={ex.Number}");
         // Numbers -2 and 0 are treated as the budget-exceeded class; a cancelled batch arrives
         // here with number 0 from the row-batch path, so it pauses instead of being routed to an
         // error handler.
         if (ex.Number == -2 || ex.Number == 0)
         {
             // Budget-exceeded class (timeout / cancel): the offender is the statement after the last completed one.
-            messages.Add(li >= 0
+            messages.Add(position >= 0
                 ? $"Paused inside a boosted region: position re-established after the statement at line " +
-                    $"{plan.Markers[li].Child.StartLine}; a retry re-runs only the rolled-back statement."
+                    $"{plan.Markers[position].Child.StartLine}; a retry re-runs only the rolled-back statement."
                 : "Paused inside a boosted region before any statement completed; the cursor stays on the node.");
             return new StepOutcome(StepDisposition.EngineAttention,
                 new ErrorContextValues(ex.Number, 0, 1, controlNode.Span.StartLine, null, ex.Message));
@@ -120,23 +120,23 @@ public sealed partial class Session
 
         // Narrow blame via the boosted batch's line map when attributable; otherwise the
         // batch node keeps the blame.
-        var line = controlNode;
+        var blamed = controlNode;
         // Blame is narrowed only for errors raised in the batch text itself: a procedure error's
         // line number belongs to the module, not to the region. The batch line is shifted to a
         // source line by the region's start line minus the statement's batch line; for example,
         // start line 40, error line 12 and statement line 3 give line 49 to look up.
         if (ex.Procedure == null && ex.LineNumber > 0 &&
             plan.LineMap.TryGetValue(controlNode.Span.StartLine + ex.LineNumber - batch.StatementLine, out var mapped))
-            line = mapped;
-        if (li >= 0)
+            blamed = mapped;
+        if (position >= 0)
             messages.Add(
                 $"The boosted region died mid-flight: variable state reflects the last completed " +
-                $"statement (line {plan.Markers[li].Child.StartLine}).");
+                $"statement (line {plan.Markers[position].Child.StartLine}).");
         // A typed exception carries no secondary error/line context: construct the values explicitly and route.
         ErrorContextValues ctx = new(ex.Number, ex.SeverityClass, 1,
-            ex.Procedure != null && ex.LineNumber > 0 ? ex.LineNumber : line.Span.StartLine,
+            ex.Procedure != null && ex.LineNumber > 0 ? ex.LineNumber : blamed.Span.StartLine,
             SynthesizeProcedure(ex.Procedure, frame.Module), ex.Message);
-        return await PerformRouteAsync(ctx, line, 0, false, messages, true).ConfigureAwait(false);
+        return await PerformRouteAsync(ctx, blamed, 0, false, messages, true).ConfigureAwait(false);
     }
 
     private async Task<StepOutcome> HandleBoostedBatchRowsAsync(
@@ -159,10 +159,10 @@ public sealed partial class Session
                     "Operation cancelled by user.", 11, 0, oc),
                 batch, plan, seq, messages).ConfigureAwait(false);
         }
-        var (cr, extraSets, epRows) = ControlRowParser.Parse(result, frame.Variables.Count);
+        var (cr, extraSets, values) = ControlRowParser.Parse(result, frame.Variables.Count);
         // Snapshot values are replaced whenever the batch returns them, before any error check, so
         // variable state matches the last statement that ran even if the region faulted.
-        if (epRows != null) frame.Snapshot = epRows.ToArray();
+        if (values != null) frame.Snapshot = values.ToArray();
         // A trailing batch error on a transaction that is not doomed is handled as a batch death.
         var trailingErr = result.TrailingErrors is { Count: > 0 } te && cr.XactState != -1 ? te[0] : null;
         if (trailingErr != null)
@@ -219,14 +219,14 @@ public sealed partial class Session
         }
 
         // Unattributed and not doomed: re-establish the position and re-execute interpreted.
-        var li = await RecoverBoostPositionAsync(plan, seq).ConfigureAwait(false);
-        if (li >= 0)
+        var position = await RecoverBoostPositionAsync(plan, seq).ConfigureAwait(false);
+        if (position >= 0)
         {
-            frame.Cursor.ResumeAfter(plan.Markers[li].Child);
+            frame.Cursor.ResumeAfter(plan.Markers[position].Child);
             ReconcileErrorContexts();
         }
         _trace.Event("boost.fault",
-            $"seq={seq} err={ctx.Number} module={ctx.Procedure ?? "?"} mapped=none pos={li} → interpreted re-execution");
+            $"seq={seq} err={ctx.Number} module={ctx.Procedure ?? "?"} mapped=none pos={position} → interpreted re-execution");
         return StepOutcome.Performed;
     }
 }
