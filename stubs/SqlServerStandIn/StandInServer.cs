@@ -3,8 +3,6 @@ using System.Globalization;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
 using TsqlDbg.Core.Execution;
 using static Microsoft.SqlServer.TransactSql.ScriptDom.BinaryExpressionType;
-using BC = Microsoft.SqlServer.TransactSql.ScriptDom.BooleanComparisonType;
-using SqlErr = TsqlDbg.Core.Execution.StatementExecutionException;
 
 namespace TsqlDbg.StandIn;
 
@@ -20,10 +18,10 @@ public sealed class StandInServer : IStatementExecutor
     Dictionary<string, Var> _vars = new(Ci);
     List<ResultSet> _sets = [];
     List<string> _msgs = [];
-    List<SqlErr> _errs = [];
+    List<StatementExecutionException> _errs = [];
     (List<Col> C, object?[] V) _row = ([], []);
     List<object?[]>? _grp;
-    SqlErr? _cur;
+    StatementExecutionException? _cur;
     string _src = "";
     string? _proc;
     int _line, _tran, _try, _rc, _ret;
@@ -54,7 +52,7 @@ public sealed class StandInServer : IStatementExecutor
         try { return Do(s); }
         catch (Exception x) when (x is not Abort)
         {
-            var e = x as SqlErr ?? No(x.Message);
+            var e = x as StatementExecutionException ?? No(x.Message);
             if (_try > 0) throw e;
             _errs.Add(e);
             if (s is not ThrowStatement && !_xa) return Flow.Next;
@@ -78,7 +76,7 @@ public sealed class StandInServer : IStatementExecutor
             case TryCatchStatement t:
                 var prev = _cur;
                 try { _try++; return Run(t.TryStatements.Statements); }
-                catch (SqlErr x) { _cur = x; }
+                catch (StatementExecutionException x) { _cur = x; }
                 finally { _try--; }
                 _doomed |= _xa && _tran > 0;
                 try { return Run(t.CatchStatements.Statements); } finally { _cur = prev; }
@@ -196,9 +194,9 @@ public sealed class StandInServer : IStatementExecutor
 
     void Rollback() { if (_saved is { } s) _objs = s; (_saved, _tran, _doomed) = (null, 0, false); }
 
-    SqlErr Err(int n, string m, int sev = 16, int st = 1) => new(m, sev, n) { State = st, LineNumber = _line, Procedure = _proc };
+    StatementExecutionException Err(int n, string m, int sev = 16, int st = 1) => new(m, sev, n) { State = st, LineNumber = _line, Procedure = _proc };
 
-    SqlErr No(object f) => Err(50000, $"The stand-in can't run this: {f}");
+    StatementExecutionException No(object f) => Err(50000, $"The stand-in can't run this: {f}");
 
     static string Nm(SchemaObjectName o) => o.BaseIdentifier.Value;
 
@@ -246,7 +244,8 @@ public sealed class StandInServer : IStatementExecutor
     bool? Test(BooleanExpression b) => b is not BooleanComparisonExpression c ? throw No(b)
         : Cmp(Ev(c.FirstExpression), Ev(c.SecondExpression)) is not int r ? null : c.ComparisonType switch
         {
-            BC.Equals => r == 0, BC.GreaterThan => r > 0, BC.LessThan => r < 0, BC.GreaterThanOrEqualTo => r >= 0, BC.LessThanOrEqualTo => r <= 0, _ => r != 0
+            BooleanComparisonType.Equals => r == 0, BooleanComparisonType.GreaterThan => r > 0, BooleanComparisonType.LessThan => r < 0,
+            BooleanComparisonType.GreaterThanOrEqualTo => r >= 0, BooleanComparisonType.LessThanOrEqualTo => r <= 0, _ => r != 0
         };
 
     int? Cmp(object? a, object? b)
